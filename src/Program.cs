@@ -1,0 +1,13 @@
+namespace KeyRing
+{
+    using System;
+
+    internal static class Program
+    {
+        [STAThread]
+        private static void Main()
+        {
+            new ManageSoftware().ShowDialog();
+        }
+    }
+}
