@@ -32,7 +32,7 @@ public class ManageSoftwareTests : IDisposable
     private void MakeDatabase(string rows)
     {
         string schema = File.ReadAllText(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "LM.sql"));
-        Query(schema + rows);
+        this.Query(schema + rows);
     }
 
     private string Query(string sql)
@@ -44,11 +44,10 @@ public class ManageSoftwareTests : IDisposable
         }
     }
 
-    private ManageSoftware Open()
+    private void Open()
     {
         this.window = new ManageSoftware();
         this.window.Show();
-        return this.window;
     }
 
     private T Find<T>(string name) where T : Control
@@ -87,7 +86,7 @@ public class ManageSoftwareTests : IDisposable
 
     private void AnswerMessage(DialogResult result, Action<string> seen)
     {
-        WhenShown("MessageBoxForm", box =>
+        this.WhenShown("MessageBoxForm", box =>
         {
             seen((string)box.GetType().GetField("msgbox_text", Private).GetValue(box));
             box.DialogResult = result;
@@ -100,7 +99,7 @@ public class ManageSoftwareTests : IDisposable
         this.MakeDatabase("INSERT INTO software (sname) VALUES ('Zeta'), ('Alpha'), ('Mid');");
         this.window = new ManageSoftware();
         string[] listed = null;
-        WhenShown("ManageSoftware", form =>
+        this.WhenShown("ManageSoftware", form =>
         {
             listed = this.Listed();
             this.Find<Button>("btnDone").PerformClick();
@@ -156,7 +155,7 @@ public class ManageSoftwareTests : IDisposable
         ListBox list = this.Find<ListBox>("lbSoftware");
         list.SelectedIndex = 1;
         string shown = null;
-        WhenShown("EditSoftware", dialog =>
+        this.WhenShown("EditSoftware", dialog =>
         {
             shown = dialog.Controls["tbSoftName"].Text;
             dialog.Controls["tbSoftName"].Text = "Omega";
@@ -178,7 +177,7 @@ public class ManageSoftwareTests : IDisposable
         this.Open();
         MethodInfo doubleClick = typeof(Control).GetMethod("OnMouseDoubleClick", Private);
         int answered = 0;
-        WhenShown("EditSoftware", dialog =>
+        this.WhenShown("EditSoftware", dialog =>
         {
             answered++;
             dialog.Controls["tbSoftName"].Text = "Changed";
@@ -186,7 +185,7 @@ public class ManageSoftwareTests : IDisposable
         });
         doubleClick.Invoke(this.Find<ListBox>("lbSoftware"), new object[] { new MouseEventArgs(MouseButtons.Left, 2, 5, 5, 0) });
         Assert.Equal(1, answered);
-        WhenShown("EditSoftware", dialog =>
+        this.WhenShown("EditSoftware", dialog =>
         {
             answered++;
             dialog.Controls["tbSoftName"].Text = "";
