@@ -194,7 +194,7 @@ public class ManageSoftwareTests : IDisposable
         this.ClickMenu("editSoftwareToolStripMenuItem");
         Assert.Equal(2, answered);
         bool opened = false;
-        Timer watch = WhenShown("EditSoftware", dialog =>
+        Timer watch = this.WhenShown("EditSoftware", dialog =>
         {
             opened = true;
             dialog.Close();
