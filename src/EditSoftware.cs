@@ -37,14 +37,20 @@ namespace KeyRing
             {
                 OleDbConnection connection = new OleDbConnection(this.connectionstring);
                 connection.Open();
-                OleDbCommand command = new OleDbCommand {
-                    CommandText = "UPDATE software SET sname=? WHERE sid=?",
-                    Connection = connection
-                };
-                command.Parameters.AddWithValue("@sname", this.tbSoftName.Text);
-                command.Parameters.AddWithValue("@sid", Convert.ToInt32(this.sid));
-                command.ExecuteNonQuery();
-                connection.Close();
+                try
+                {
+                    OleDbCommand command = new OleDbCommand {
+                        CommandText = "UPDATE software SET sname=? WHERE sid=?",
+                        Connection = connection
+                    };
+                    command.Parameters.AddWithValue("@sname", this.tbSoftName.Text);
+                    command.Parameters.AddWithValue("@sid", Convert.ToInt32(this.sid));
+                    command.ExecuteNonQuery();
+                }
+                finally
+                {
+                    connection.Close();
+                }
             }
         }
 

@@ -46,18 +46,24 @@ namespace KeyRing
                 OleDbParameter oleDbParameter = new OleDbParameter();
                 OleDbConnection oleDbConnection = new OleDbConnection(this.connectionstring);
                 oleDbConnection.Open();
-                OleDbCommand oleDbCommand = new OleDbCommand()
+                try
                 {
-                    CommandText = "INSERT INTO software (sname) VALUES (@SName)"
-                };
-                OleDbParameterCollection parameters = oleDbCommand.Parameters;
-                OleDbType varChar = OleDbType.VarChar;
-                parameterName = "@SName";
-                oleDbParameter = parameters.Add(parameterName, varChar);
-                oleDbParameter.Value = this.tbSoftName.Text;
-                oleDbCommand.Connection = oleDbConnection;
-                oleDbCommand.ExecuteNonQuery();
-                oleDbConnection.Close();
+                    OleDbCommand oleDbCommand = new OleDbCommand()
+                    {
+                        CommandText = "INSERT INTO software (sname) VALUES (@SName)"
+                    };
+                    OleDbParameterCollection parameters = oleDbCommand.Parameters;
+                    OleDbType varChar = OleDbType.VarChar;
+                    parameterName = "@SName";
+                    oleDbParameter = parameters.Add(parameterName, varChar);
+                    oleDbParameter.Value = this.tbSoftName.Text;
+                    oleDbCommand.Connection = oleDbConnection;
+                    oleDbCommand.ExecuteNonQuery();
+                }
+                finally
+                {
+                    oleDbConnection.Close();
+                }
                 this.tbSoftName.Clear();
                 this.refreshDataset();
             }
@@ -83,8 +89,15 @@ namespace KeyRing
                 object itemAtIndex = this.lbSoftware.Items[selectedIndex];
                 string name = ((DataRowView)itemAtIndex).Row[this.lbSoftware.DisplayMember].ToString();
                 string message = "Are you sure you want to remove \"" + name + "\" ?";
-                int keyCount = Convert.ToInt32(this.numKeysToDelete(sid));
-                int referenceCount = Convert.ToInt32(this.numKeyReferences(sid));
+                string keys = this.numKeysToDelete(sid);
+                string references = (keys == null) ? null : this.numKeyReferences(sid);
+                // A count that failed has been reported already; nothing is removed.
+                if (references == null)
+                {
+                    return;
+                }
+                int keyCount = Convert.ToInt32(keys);
+                int referenceCount = Convert.ToInt32(references);
                 if (keyCount > 0)
                 {
                     message = message + "\n\nWARNING: This will also remove " + keyCount.ToString() + " key(s)";
@@ -125,31 +138,37 @@ namespace KeyRing
             string cmdText = "DELETE FROM software WHERE sid=?";
             OleDbConnection connection = new OleDbConnection(this.connectionstring);
             connection.Open();
-            OleDbCommand command = new OleDbCommand {
-                CommandText = cmdText,
-                Connection = connection
-            };
-            // OLE DB binds parameters by position, so the name here does not matter; only the
-            // single ? marker is filled.
-            command.Parameters.AddWithValue("@sid", id);
-            command.ExecuteNonQuery();
-            // This must run before the keys are deleted, because its subquery finds the links
-            // through this title's keys and would match nothing afterwards.
-            string linksSql = "DELETE FROM links WHERE lkid IN (SELECT kid FROM keys WHERE ksid=?)";
-            OleDbCommand command2 = new OleDbCommand {
-                CommandText = linksSql,
-                Connection = connection
-            };
-            command2.Parameters.AddWithValue("@sid", id);
-            command2.ExecuteNonQuery();
-            string keysSql = "DELETE FROM keys WHERE ksid=?";
-            OleDbCommand command3 = new OleDbCommand {
-                CommandText = keysSql,
-                Connection = connection
-            };
-            command3.Parameters.AddWithValue("@sid", id);
-            command3.ExecuteNonQuery();
-            connection.Close();
+            try
+            {
+                OleDbCommand command = new OleDbCommand {
+                    CommandText = cmdText,
+                    Connection = connection
+                };
+                // OLE DB binds parameters by position, so the name here does not matter; only the
+                // single ? marker is filled.
+                command.Parameters.AddWithValue("@sid", id);
+                command.ExecuteNonQuery();
+                // This must run before the keys are deleted, because its subquery finds the links
+                // through this title's keys and would match nothing afterwards.
+                string linksSql = "DELETE FROM links WHERE lkid IN (SELECT kid FROM keys WHERE ksid=?)";
+                OleDbCommand command2 = new OleDbCommand {
+                    CommandText = linksSql,
+                    Connection = connection
+                };
+                command2.Parameters.AddWithValue("@sid", id);
+                command2.ExecuteNonQuery();
+                string keysSql = "DELETE FROM keys WHERE ksid=?";
+                OleDbCommand command3 = new OleDbCommand {
+                    CommandText = keysSql,
+                    Connection = connection
+                };
+                command3.Parameters.AddWithValue("@sid", id);
+                command3.ExecuteNonQuery();
+            }
+            finally
+            {
+                connection.Close();
+            }
             this.refreshDataset();
         }
 
@@ -368,15 +387,16 @@ namespace KeyRing
             // Counts link rows, not keys: one key linked twice adds 2. It is zero whenever the
             // title has no keys, which is why the caller checks it only when keys exist.
             dataSet = this.getData("SELECT COUNT(lkid) FROM links, keys WHERE lkid=kid AND ksid=?", Convert.ToInt32(sid));
-            return dataSet.Tables["result"].Rows[0].ItemArray[0].ToString();
+            return dataSet.Tables["result"]?.Rows[0].ItemArray[0].ToString();
         }
 
         private string numKeysToDelete(string sid)
         {
             DataSet dataSet = new DataSet();
             dataSet = this.getData("SELECT COUNT(*) FROM keys WHERE ksid=?", Convert.ToInt32(sid));
-            // COUNT always returns exactly one row, so Rows[0] is present when the query succeeds.
-            return dataSet.Tables["result"].Rows[0].ItemArray[0].ToString();
+            // COUNT always returns exactly one row, so Rows[0] is present when the query succeeds;
+            // when it fails there is no table and null is returned.
+            return dataSet.Tables["result"]?.Rows[0].ItemArray[0].ToString();
         }
 
         private void refreshDataset()

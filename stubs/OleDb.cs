@@ -77,7 +77,10 @@ namespace System.Data.OleDb
 
         public int ExecuteNonQuery()
         {
-            return this.ToSqlite().ExecuteNonQuery();
+            using (SqliteCommand command = this.ToSqlite())
+            {
+                return command.ExecuteNonQuery();
+            }
         }
 
         internal SqliteCommand ToSqlite()
@@ -106,7 +109,10 @@ namespace System.Data.OleDb
 
         public int Fill(DataSet dataSet, string srcTable)
         {
-            return new SqliteDataAdapter(this.SelectCommand.ToSqlite()).Fill(dataSet, srcTable);
+            using (SqliteCommand command = this.SelectCommand.ToSqlite())
+            {
+                return new SqliteDataAdapter(command).Fill(dataSet, srcTable);
+            }
         }
     }
 }
