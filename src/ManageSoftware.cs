@@ -74,7 +74,7 @@ namespace KeyRing
             this.AddSoftware();
         }
 
-        private void button2_Click(object sender, EventArgs e)
+        private void btnRemoveSoftware_Click(object sender, EventArgs e)
         {
             this.CheckRemoveSoftware();
         }
@@ -296,7 +296,7 @@ namespace KeyRing
             this.btnRemoveSoftware.TabIndex = 7;
             this.btnRemoveSoftware.Text = "Remove Selected";
             this.btnRemoveSoftware.UseVisualStyleBackColor = true;
-            this.btnRemoveSoftware.Click += new EventHandler(this.button2_Click);
+            this.btnRemoveSoftware.Click += new EventHandler(this.btnRemoveSoftware_Click);
             ToolStripItemCollection items = this.contextMenuStrip1.Items;
             ToolStripItem[] toolStripItems = new ToolStripItem[] { this.copyToClipboardMenuItem, this.editSoftwareToolStripMenuItem, this.removeSoftwareToolStripMenuItem };
             items.AddRange(toolStripItems);
