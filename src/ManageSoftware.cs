@@ -39,11 +39,9 @@ namespace KeyRing
 
         private void AddSoftware()
         {
-            string parameterName;
             // An empty box does nothing, but any non-empty text, even spaces, is inserted.
             if (this.tbSoftName.Text.Length > 0)
             {
-                OleDbParameter oleDbParameter = new OleDbParameter();
                 OleDbConnection oleDbConnection = new OleDbConnection(this.connectionstring);
                 oleDbConnection.Open();
                 try
@@ -52,11 +50,7 @@ namespace KeyRing
                     {
                         CommandText = "INSERT INTO software (sname) VALUES (@SName)"
                     };
-                    OleDbParameterCollection parameters = oleDbCommand.Parameters;
-                    OleDbType varChar = OleDbType.VarChar;
-                    parameterName = "@SName";
-                    oleDbParameter = parameters.Add(parameterName, varChar);
-                    oleDbParameter.Value = this.tbSoftName.Text;
+                    oleDbCommand.Parameters.Add("@SName", OleDbType.VarChar).Value = this.tbSoftName.Text;
                     oleDbCommand.Connection = oleDbConnection;
                     oleDbCommand.ExecuteNonQuery();
                 }
