@@ -80,8 +80,7 @@ namespace KeyRing
             {
                 int selectedIndex = this.lbSoftware.SelectedIndex;
                 string sid = this.lbSoftware.SelectedValue.ToString();
-                object itemAtIndex = this.lbSoftware.Items[selectedIndex];
-                string name = ((DataRowView)itemAtIndex).Row[this.lbSoftware.DisplayMember].ToString();
+                string name = ((DataRowView)this.lbSoftware.Items[selectedIndex]).Row[this.lbSoftware.DisplayMember].ToString();
                 string message = "Are you sure you want to remove \"" + name + "\" ?";
                 string keys = this.numKeysToDelete(sid);
                 string references = (keys == null) ? null : this.numKeyReferences(sid);
@@ -99,18 +98,14 @@ namespace KeyRing
                     {
                         // With 3 keys and 2 references this appends "These 3 key(s) are referenced
                         // 2 time(s)" and a second warning.
-                        string[] parts = new string[] { message, "\n\nThese ", keyCount.ToString(), " key(s) are referenced ", referenceCount.ToString(), " time(s)\nWARNING: These References will also be removed" };
-                        message = string.Concat(parts);
+                        message = message + "\n\nThese " + keyCount.ToString() + " key(s) are referenced " + referenceCount.ToString() + " time(s)\nWARNING: These References will also be removed";
                     }
                 }
                 else
                 {
                     message = message + "\n\nYou can safely delete this software without impacting the system in any way.";
                 }
-                string caption = "Removal Confirmation";
-                MessageBoxButtons buttons = MessageBoxButtons.YesNo;
-                DialogResult result = MessageBox.Show(this, message, caption, buttons, MessageBoxIcon.Exclamation, MessageBoxDefaultButton.Button1);
-                if (result == DialogResult.Yes)
+                if (MessageBox.Show(this, message, "Removal Confirmation", MessageBoxButtons.YesNo, MessageBoxIcon.Exclamation, MessageBoxDefaultButton.Button1) == DialogResult.Yes)
                 {
                     this.deleteSoftware(sid);
                 }
