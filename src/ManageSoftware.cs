@@ -331,11 +331,7 @@ namespace KeyRing
 
         private void lbSoftware_MouseDoubleClick(object sender, MouseEventArgs e)
         {
-            Point position = new Point {
-                X = e.X,
-                Y = e.Y
-            };
-            int index = this.lbSoftware.IndexFromPoint(position);
+            int index = this.lbSoftware.IndexFromPoint(e.Location);
             // A double click below the last item gives -1 and opens nothing.
             if (index >= 0)
             {
@@ -351,11 +347,7 @@ namespace KeyRing
         {
             if (e.Button == MouseButtons.Right)
             {
-                Point point = new Point {
-                    X = e.X,
-                    Y = e.Y
-                };
-                int index = this.lbSoftware.IndexFromPoint(point);
+                int index = this.lbSoftware.IndexFromPoint(e.Location);
                 if (index >= 0)
                 {
                     // Selects the row under the pointer first, so the menu actions work on the
@@ -372,17 +364,15 @@ namespace KeyRing
 
         private string numKeyReferences(string sid)
         {
-            DataSet dataSet = new DataSet();
             // Counts link rows, not keys: one key linked twice adds 2. It is zero whenever the
             // title has no keys, which is why the caller checks it only when keys exist.
-            dataSet = this.getData("SELECT COUNT(lkid) FROM links, keys WHERE lkid=kid AND ksid=?", Convert.ToInt32(sid));
+            DataSet dataSet = this.getData("SELECT COUNT(lkid) FROM links, keys WHERE lkid=kid AND ksid=?", Convert.ToInt32(sid));
             return dataSet.Tables["result"]?.Rows[0].ItemArray[0].ToString();
         }
 
         private string numKeysToDelete(string sid)
         {
-            DataSet dataSet = new DataSet();
-            dataSet = this.getData("SELECT COUNT(*) FROM keys WHERE ksid=?", Convert.ToInt32(sid));
+            DataSet dataSet = this.getData("SELECT COUNT(*) FROM keys WHERE ksid=?", Convert.ToInt32(sid));
             // COUNT always returns exactly one row, so Rows[0] is present when the query succeeds;
             // when it fails there is no table and null is returned.
             return dataSet.Tables["result"]?.Rows[0].ItemArray[0].ToString();
