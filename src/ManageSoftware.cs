@@ -224,8 +224,7 @@ namespace KeyRing
             ((ISupportInitialize)this.pictureBox1).BeginInit();
             this.contextMenuStrip1.SuspendLayout();
             base.SuspendLayout();
-            AnchorStyles styles = AnchorStyles.Right | AnchorStyles.Bottom;
-            this.btnDone.Anchor = styles;
+            this.btnDone.Anchor = AnchorStyles.Right | AnchorStyles.Bottom;
             this.btnDone.DialogResult = DialogResult.OK;
             this.btnDone.Location = new Point(0xf5, 0x15f);
             this.btnDone.Name = "btnDone";
@@ -245,8 +244,7 @@ namespace KeyRing
             this.label2.TabIndex = 3;
             this.label2.Text = "Software Name:";
             this.label2.TextAlign = ContentAlignment.TopRight;
-            styles = AnchorStyles.Bottom | AnchorStyles.Right | AnchorStyles.Left | AnchorStyles.Top;
-            this.lbSoftware.Anchor = styles;
+            this.lbSoftware.Anchor = AnchorStyles.Bottom | AnchorStyles.Right | AnchorStyles.Left | AnchorStyles.Top;
             this.lbSoftware.FormattingEnabled = true;
             this.lbSoftware.Location = new Point(11, 0x77);
             this.lbSoftware.Name = "lbSoftware";
@@ -277,8 +275,7 @@ namespace KeyRing
             this.btnAddSoftware.Text = "Add";
             this.btnAddSoftware.UseVisualStyleBackColor = true;
             this.btnAddSoftware.Click += new EventHandler(this.btnAddSoftware_Click);
-            styles = AnchorStyles.Bottom | AnchorStyles.Left;
-            this.btnRemoveSoftware.Anchor = styles;
+            this.btnRemoveSoftware.Anchor = AnchorStyles.Bottom | AnchorStyles.Left;
             this.btnRemoveSoftware.Location = new Point(11, 0x15f);
             this.btnRemoveSoftware.Name = "btnRemoveSoftware";
             this.btnRemoveSoftware.Size = new Size(0x7c, 0x19);
@@ -286,9 +283,7 @@ namespace KeyRing
             this.btnRemoveSoftware.Text = "Remove Selected";
             this.btnRemoveSoftware.UseVisualStyleBackColor = true;
             this.btnRemoveSoftware.Click += new EventHandler(this.btnRemoveSoftware_Click);
-            ToolStripItemCollection items = this.contextMenuStrip1.Items;
-            ToolStripItem[] toolStripItems = new ToolStripItem[] { this.copyToClipboardMenuItem, this.editSoftwareToolStripMenuItem, this.removeSoftwareToolStripMenuItem };
-            items.AddRange(toolStripItems);
+            this.contextMenuStrip1.Items.AddRange(new ToolStripItem[] { this.copyToClipboardMenuItem, this.editSoftwareToolStripMenuItem, this.removeSoftwareToolStripMenuItem });
             this.contextMenuStrip1.Name = "contextMenuStrip1";
             this.contextMenuStrip1.Size = new Size(0xac, 0x5c);
             this.copyToClipboardMenuItem.Name = "copyToClipboardMenuItem";
